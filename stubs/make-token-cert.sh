@@ -1,0 +1,15 @@
+#!/usr/bin/env bash
+# Stand-in for the USB token that holds the user's signing certificate: makes a self-signed
+# RSA test certificate and puts it, with its private key, into Mono's current-user My store,
+# where Program finds it. The PFX stays in stubs/token/ (password "test") for the tests.
+set -euo pipefail
+dir="$(cd "$(dirname "$0")" && pwd)/token"
+mkdir -p "$dir"
+if [ ! -f "$dir/test.pfx" ]; then
+  openssl req -x509 -newkey rsa:2048 -nodes -days 365 -sha256 \
+  -subj "/CN=Cong ty Thu nghiem/O=Test Token" -keyout "$dir/key.pem" -out "$dir/cert.pem" 2>/dev/null
+  openssl pkcs12 -export -legacy -passout pass:test -inkey "$dir/key.pem" -in "$dir/cert.pem" -out "$dir/test.pfx"
+fi
+certmgr -add -c -p test My "$dir/test.pfx" >/dev/null
+certmgr -importKey -p test My "$dir/test.pfx" >/dev/null
+echo "token: $dir/test.pfx in the current user's My store"
