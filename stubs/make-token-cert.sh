@@ -1,7 +1,8 @@
 #!/usr/bin/env bash
 # Stand-in for the USB token that holds the user's signing certificate: makes a self-signed
 # RSA test certificate and puts it, with its private key, into Mono's current-user My store,
-# where Program finds it. The PFX stays in stubs/token/ (password "test") for the tests.
+# where Program (and the tests) find it. The PFX stays in stubs/token/ (password "test"), so a
+# second run puts the same certificate in again.
 set -euo pipefail
 dir="$(cd "$(dirname "$0")" && pwd)/token"
 mkdir -p "$dir"

@@ -18,8 +18,8 @@ namespace EInvoiceTools.Tests
     /// </summary>
     static class FormRunner
     {
-        // Mono's WinForms posts async continuations to the first thread that ran a message loop,
-        // so every run goes through this one thread.
+        // Under Mono the async flows of a Form1 on a second UI thread never went on after their
+        // first await, so every run goes through this one thread.
         static readonly BlockingCollection<Action> Runs = new BlockingCollection<Action>();
 
         static FormRunner()
