@@ -134,17 +134,17 @@ namespace EInvoiceTools.Stubs
                 case "GET invoice/header":
                     return new JObject() { { "invoiceId", InvoiceId(query["referenceNumber"]) }, { "referenceNumber", query["referenceNumber"] } };
                 case "POST invoice/signed":
-                    return Store("invoice", (String)body["invoiceId"], (String)body["xml"], "/HDon/DSCKS/NBan");
+                    return Store("invoice", (String)body["invoiceId"], Xml(body["xml"]), "/HDon/DSCKS/NBan");
                 case "POST invoice/buyer-signed":
-                    return Store("invoice", InvoiceId((String)body["referenceNumber"]), (String)body["xml"], "/HDon/DSCKS/NMua");
+                    return Store("invoice", InvoiceId((String)body["referenceNumber"]), Xml(body["xml"]), "/HDon/DSCKS/NMua");
                 case "GET agreement/xml":
                     return Bytes(Find("agreement", query["agreementId"]));
                 case "GET message300/xml":
                     return Bytes(Find("message300", query["agreementId"]));
                 case "POST agreement/signed":
-                    return Store("agreement", (String)body["agreementId"], (String)body["xml"], "/TKhai/DSCKS/NNT");
+                    return Store("agreement", (String)body["agreementId"], Xml(body["xml"]), "/TKhai/DSCKS/NNT");
                 case "POST message300/signed":
-                    return Store("message300", (String)body["agreementId"], (String)body["xml"], "/TBao/DSCKS/NNT");
+                    return Store("message300", (String)body["agreementId"], Xml(body["xml"]), "/TBao/DSCKS/NNT");
                 case "POST digital-signature":
                     if (String.IsNullOrEmpty((String)body["IdValue"]))
                         throw new Refusal(400, "Thiếu số serial của chữ ký số");
@@ -159,17 +159,17 @@ namespace EInvoiceTools.Stubs
                         return new JArray(batch.Select(id => new JObject() { { "Id", id }, { "Data", Bytes(Find("xml-data", id)) } }));
                     return Bytes(Find("xml-data", query["idValue"]));
                 case "POST xml-data":
-                    Store("xml-data", (String)body["idValue"], (String)body["xml"], SignedNode((String)body["action"]));
+                    Store("xml-data", (String)body["idValue"], Xml(body["xml"]), SignedNode((String)body["action"]));
                     answer["message"] = "Ký thành công";
                     return null;
                 case "POST xml-data/batch":
                     JArray items = (JArray)body["items"];
                     if (items == null || items.Count == 0)
                         throw new Refusal(400, "Không có tài liệu đã ký");
+                    String node = SignedNode((String)body["action"]);
                     foreach (JToken item in items)
                     {
-                        String content = (String)item["Content"];
-                        Store("xml-data", (String)item["Id"], content == null ? null : Convert.ToBase64String(Encoding.UTF8.GetBytes(content)), SignedNode((String)body["action"]));
+                        Store("xml-data", (String)item["Id"], (String)item["Content"], node);
                     }
                     answer["message"] = String.Format("Ký thành công {0} tài liệu", items.Count);
                     return null;
@@ -208,16 +208,21 @@ namespace EInvoiceTools.Stubs
             return Convert.ToBase64String(Encoding.UTF8.GetBytes(xml));
         }
 
+        /// <summary>The XML text of an upload's base64 "xml", or null where it has none.</summary>
+        static String Xml(JToken base64)
+        {
+            return base64 == null || base64.Type == JTokenType.Null ? null : Encoding.UTF8.GetString(Convert.FromBase64String((String)base64));
+        }
+
         /// <summary>
         /// Keeps a signed upload as the document's new version once every signature under node
         /// verifies and one of them covers the document's own data (a Reference to "#" + id).
         /// </summary>
-        JToken Store(String kind, String id, String xmlBase64, String node)
+        JToken Store(String kind, String id, String xml, String node)
         {
             Find(kind, id);
-            if (xmlBase64 == null || node == null)
+            if (xml == null || node == null)
                 throw new Refusal(400, "Không có dữ liệu đã ký");
-            String xml = Encoding.UTF8.GetString(Convert.FromBase64String(xmlBase64));
             XmlDocument doc = new XmlDocument() { PreserveWhitespace = true };
             doc.LoadXml(xml);
             XmlNodeList signatures = doc.SelectNodes(node + "/*[local-name()='Signature']");
