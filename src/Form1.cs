@@ -151,6 +151,10 @@ namespace EInvoiceTools
                 {
                     Application.Exit();
                 }
+                // Exit comes before the message loop, so Application.Run still shows the form:
+                // it closes as it loads, and no flow starts.
+                this.Load += (sender, e) => this.Close();
+                return;
             }
 
             // Created on the UI thread, so the handler runs on the UI thread. Report posts to it
@@ -391,7 +395,7 @@ namespace EInvoiceTools
                 }
 
                 // The XPath of the signature placeholder comes from the service per action. With
-                // no node, nothing is signed and the upload receives null or an empty list.
+                // no node, the flow ends in the error dialog below.
                 signedNode = await _webservices.GetSignedNodeByType(_parameterData.Action);
                 if (signedNode == null)
                 {
@@ -411,6 +415,7 @@ namespace EInvoiceTools
                 {
                     Application.Exit();
                 }
+                return;
             }
             catch (Exception ex)
             {
@@ -423,6 +428,7 @@ namespace EInvoiceTools
                 {
                     Application.Exit();
                 }
+                return;
             }
 
             try
@@ -567,6 +573,7 @@ namespace EInvoiceTools
                 {
                     Application.Exit();
                 }
+                return;
             }
             catch (Exception ex)
             {
@@ -580,6 +587,7 @@ namespace EInvoiceTools
                 {
                     Application.Exit();
                 }
+                return;
             }
 
             try

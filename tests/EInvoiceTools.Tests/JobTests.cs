@@ -114,12 +114,20 @@ namespace EInvoiceTools.Tests
 
         [Theory]
         [InlineData("einvoicetools://,csrf-1,HD0001", "Phiên đăng nhập hết hạn")]
-        [InlineData("einvoicetools://demo-key,csrf-1,toKhai100", "Thiếu tham số hệ thống. Hãy xem lại")]
         [InlineData("einvoicetools://old-key,csrf-1,HD0001", "Phiên đăng nhập không hợp lệ. Hãy đăng nhập lại")]
+        [InlineData("einvoicetools://demo-key,csrf-1,message300,TB9999", "Không tìm thấy tài liệu TB9999")]
+        [InlineData("einvoicetools://demo-key,csrf-1,hopDong,HDG999", "Không tìm thấy tài liệu HDG999")]
         [InlineData("einvoicetools://demo-key,csrf-1,xemHopDong,HDG001", "Xảy ra lỗi: Không tìm thấy chỗ ký hợp lệ khi thực hiện ký hợp đồng. Hãy thử lại sau")]
-        public void RefusalEndsInItsDialog(String argument, String dialog)
+        public void RefusalEndsTheFlowInItsDialog(String argument, String dialog)
         {
-            Assert.Equal(dialog, FormRunner.RunForm1(argument).First());
+            Assert.Equal(new[] { dialog }, FormRunner.RunForm1(argument));
+        }
+
+        [Fact]
+        public void MissingIdIsRefused()
+        {
+            // The flow still starts after this dialog, and the service refuses its missing id too.
+            Assert.Equal("Thiếu tham số hệ thống. Hãy xem lại", FormRunner.RunForm1(Argument("toKhai100")).First());
         }
     }
 }
