@@ -317,12 +317,23 @@ namespace EInvoiceTools
            
             try
             {
-                // Any exception while signing is swallowed and signedXml stays null. The upload
-                // step below still runs.
                 signedXml = await ExecuteSign(agreementData, _parameterData.AgreementId, "/TKhai/DSCKS/NNT", rsa);
                 progress.Report(88);
             }
-            catch { }
+            catch (Exception ex)
+            {
+                this.changeProgressbarValue(null, 100);
+                DialogResult dialog = MessageBox.Show(
+                    String.Format(@"Xảy ra lỗi: {0} khi thực hiện xác thực tờ khai. Hãy thử lại sau", ex.Message),
+                    @"Thông báo",
+                    MessageBoxButtons.OK,
+                    MessageBoxIcon.Error);
+                if (dialog == DialogResult.OK)
+                {
+                    Application.Exit();
+                }
+                return;
+            }
 
             try
             {
@@ -330,7 +341,7 @@ namespace EInvoiceTools
                 String signedBy = this.GetTokenPartyName(_x509);
                 await _webservices.SendSignedAgreementXml(signedXml, _parameterData.AgreementId, signedBy);
                 progress.Report(100);
-                DialogResult dialog = MessageBox.Show(@"Xác thực tờ khai thành công", @"Thông báo", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                DialogResult dialog = MessageBox.Show(isSuccess ? @"Xác thực tờ khai thành công" : "Xảy ra lỗi xác thực tờ khai", @"Thông báo", MessageBoxButtons.OK, isSuccess ? MessageBoxIcon.Information : MessageBoxIcon.Error);
                 if (dialog == DialogResult.OK)
                 {
                     Application.Exit();
@@ -467,13 +478,22 @@ namespace EInvoiceTools
                     }
                 }
                     
-                // Reached only if signing did not throw. Otherwise the bar keeps its current
-                // value.
+                // Reached only if signing did not throw.
                 progress.Report(completePercentAfterSign);
             }
             catch (Exception ex)
             {
-                ex.ToString();
+                this.changeProgressbarValue(null, 100);
+                DialogResult dialog = MessageBox.Show(
+                    String.Format(@"Xảy ra lỗi: {0} khi thực hiện ký. Hãy thử lại sau", ex.Message),
+                    @"Thông báo",
+                    MessageBoxButtons.OK,
+                    MessageBoxIcon.Error);
+                if (dialog == DialogResult.OK)
+                {
+                    Application.Exit();
+                }
+                return;
             }
 
             try
@@ -595,7 +615,20 @@ namespace EInvoiceTools
                 signedXml = await ExecuteSign(agreementData, _parameterData.AgreementId, "/TBao/DSCKS/NNT", rsa);
                 progress.Report(78);
             }
-            catch { }
+            catch (Exception ex)
+            {
+                this.changeProgressbarValue(null, 100);
+                DialogResult dialog = MessageBox.Show(
+                    String.Format(@"Xảy ra lỗi: {0} khi thực hiện xác thực tờ khai. Hãy thử lại sau", ex.Message),
+                    @"Thông báo",
+                    MessageBoxButtons.OK,
+                    MessageBoxIcon.Error);
+                if (dialog == DialogResult.OK)
+                {
+                    Application.Exit();
+                }
+                return;
+            }
 
             try
             {
@@ -687,12 +720,25 @@ namespace EInvoiceTools
             try
             {
                 // The signature id is the invoiceId from the header lookup, not the reference
-                // number. A missing key or header throws and is swallowed by the empty catch.
+                // number. A missing key or header throws and ends the flow in the error dialog.
                 signedXml = await ExecuteSign(invoiceData, invoiceHeaderData["invoiceId"], "/HDon/DSCKS/NMua", rsa);
 
                 progress.Report(78);
             }
-            catch { }
+            catch (Exception ex)
+            {
+                this.changeProgressbarValue(null, 100);
+                DialogResult dialog = MessageBox.Show(
+                    String.Format(@"Xảy ra lỗi: {0} khi thực hiện xác nhận chữ ký. Hãy thử lại sau", ex.Message),
+                    @"Thông báo",
+                    MessageBoxButtons.OK,
+                    MessageBoxIcon.Error);
+                if (dialog == DialogResult.OK)
+                {
+                    Application.Exit();
+                }
+                return;
+            }
 
             try
             {
@@ -789,7 +835,20 @@ namespace EInvoiceTools
 
                 progress.Report(78);
             }
-            catch { }
+            catch (Exception ex)
+            {
+                this.changeProgressbarValue(null, 100);
+                DialogResult dialog = MessageBox.Show(
+                    String.Format(@"Xảy ra lỗi: {0} khi thực hiện xác nhận chữ ký. Hãy thử lại sau", ex.Message),
+                    @"Thông báo",
+                    MessageBoxButtons.OK,
+                    MessageBoxIcon.Error);
+                if (dialog == DialogResult.OK)
+                {
+                    Application.Exit();
+                }
+                return;
+            }
 
             try
             {

@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography.Xml;
+using System.Windows.Forms;
 using System.Xml;
 using EInvoiceTools.Stubs;
 using Xunit;
@@ -128,6 +129,16 @@ namespace EInvoiceTools.Tests
         {
             // The flow still starts after this dialog, and the service refuses its missing id too.
             Assert.Equal("Thiếu tham số hệ thống. Hãy xem lại", FormRunner.RunForm1(Argument("toKhai100")).First());
+        }
+
+        [Theory]
+        [InlineData("toKhai100,TK0001", "xác thực tờ khai")]
+        [InlineData("hopDong,HDG001", "ký")]
+        public void SigningErrorEndsTheFlowBeforeTheUpload(String fields, String step)
+        {
+            X509Certificate2 withoutKey = new X509Certificate2(_x509.RawData);
+            Assert.Equal(new[] { "Xảy ra lỗi: Signing key is not loaded. khi thực hiện " + step + ". Hãy thử lại sau" },
+                FormRunner.Run(() => Application.Run(new Form1(withoutKey, new[] { Argument(fields) }))));
         }
     }
 }
