@@ -277,13 +277,14 @@ namespace EInvoiceTools
             byte[] signedXml = null;
             System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls | System.Net.SecurityProtocolType.Tls11 | System.Net.SecurityProtocolType.Tls12;
             
-            RSACryptoServiceProvider rsa = (RSACryptoServiceProvider)_x509.PrivateKey;
+            RSACryptoServiceProvider rsa = null;
             byte[] agreementData;
             try
             {
                 // The first await that does not complete at once. Everything after it runs on the
                 // UI thread once the constructor has returned and the form is up.
                 await Task.Delay(5);
+                rsa = (RSACryptoServiceProvider)_x509.PrivateKey;
                 agreementData = await _webservices.DownloadAgreement100Xml(_parameterData.AgreementId);
                 progress.Report(55);
             }
@@ -385,11 +386,12 @@ namespace EInvoiceTools
             List<ItemData> signedDataList = new List<ItemData>();
 
 
-            RSACryptoServiceProvider rsa = (RSACryptoServiceProvider)_x509.PrivateKey;
+            RSACryptoServiceProvider rsa = null;
 
             try
             {
                 await Task.Delay(5);
+                rsa = (RSACryptoServiceProvider)_x509.PrivateKey;
                 pullData = await _webservices.PullXmlData(_parameterData.IdValue, _parameterData.Action);
 
                 // PullXmlData returns either one document as byte[] or a batch of ItemData. The
@@ -574,10 +576,11 @@ namespace EInvoiceTools
             System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls | System.Net.SecurityProtocolType.Tls11 | System.Net.SecurityProtocolType.Tls12;
 
             byte[] agreementData = null;
-            RSACryptoServiceProvider rsa = (RSACryptoServiceProvider)_x509.PrivateKey;
+            RSACryptoServiceProvider rsa = null;
             try
             {
                 await Task.Delay(5);
+                rsa = (RSACryptoServiceProvider)_x509.PrivateKey;
                 agreementData = await _webservices.DownloadAgrtMessage300XmlAsync(_parameterData.AgreementId);
                 progress.Report(55);
             }
@@ -679,10 +682,11 @@ namespace EInvoiceTools
 
             byte[] invoiceData = null;
             Dictionary<string, string> invoiceHeaderData = null;
-            RSACryptoServiceProvider rsa = (RSACryptoServiceProvider)_x509.PrivateKey;
+            RSACryptoServiceProvider rsa = null;
             try
             {
                 await Task.Delay(5);
+                rsa = (RSACryptoServiceProvider)_x509.PrivateKey;
                 invoiceData = await _webservices.DownloadInvoiceXmlByReference(_parameterData.InvoiceRefernceNumber);
                 invoiceHeaderData = await _webservices.GetInvoiceHeaderByReference(_parameterData.InvoiceRefernceNumber);
                 progress.Report(55);
@@ -790,10 +794,11 @@ namespace EInvoiceTools
             System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls | System.Net.SecurityProtocolType.Tls11 | System.Net.SecurityProtocolType.Tls12;
 
             byte[] invoiceData = null;
-            RSACryptoServiceProvider rsa = (RSACryptoServiceProvider)_x509.PrivateKey;
+            RSACryptoServiceProvider rsa = null;
             try
             {
                 await Task.Delay(5);
+                rsa = (RSACryptoServiceProvider)_x509.PrivateKey;
                 invoiceData = await _webservices.DownloadInvoiceXmlAsync(_parameterData.InvoiceId);
 
                 progress.Report(55);

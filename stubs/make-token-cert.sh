@@ -11,6 +11,13 @@ if [ ! -f "$dir/test.pfx" ]; then
   -subj "/CN=Cong ty Thu nghiem/O=Test Token" -keyout "$dir/key.pem" -out "$dir/cert.pem" 2>/dev/null
   openssl pkcs12 -export -legacy -passout pass:test -inkey "$dir/key.pem" -in "$dir/cert.pem" -out "$dir/test.pfx"
 fi
+# A second token for the tests, kept out of the store: Mono's X509Certificate2.PrivateKey won't
+# hand out its DSA key and throws, as reading a CNG-held key as RSACryptoServiceProvider does on Windows.
+if [ ! -f "$dir/dsa.pfx" ]; then
+  openssl req -x509 -newkey dsa:<(openssl dsaparam 2048 2>/dev/null) -nodes -days 365 \
+  -subj "/CN=Cong ty Thu nghiem DSA/O=Test Token" -keyout "$dir/dsa-key.pem" -out "$dir/dsa-cert.pem" 2>/dev/null
+  openssl pkcs12 -export -legacy -passout pass:test -inkey "$dir/dsa-key.pem" -in "$dir/dsa-cert.pem" -out "$dir/dsa.pfx"
+fi
 certmgr -add -c -p test My "$dir/test.pfx" >/dev/null
 certmgr -importKey -p test My "$dir/test.pfx" >/dev/null
 echo "token: $dir/test.pfx in the current user's My store"

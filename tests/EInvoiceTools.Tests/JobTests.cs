@@ -140,5 +140,14 @@ namespace EInvoiceTools.Tests
             Assert.Equal(new[] { "Xảy ra lỗi: Signing key is not loaded. khi thực hiện " + step + ". Hãy thử lại sau" },
                 FormRunner.Run(() => Application.Run(new Form1(withoutKey, new[] { Argument(fields) }))));
         }
+
+        [Fact]
+        public void KeyThatCannotBeReadEndsInItsError()
+        {
+            // make-token-cert.sh's DSA token: reading its PrivateKey throws, as for a key that a CNG provider holds.
+            X509Certificate2 dsa = new X509Certificate2(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs/token/dsa.pfx"), "test");
+            Assert.Equal(new[] { "Xảy ra lỗi: Operation is not supported on this platform. khi thực hiện xác thực tờ khai. Hãy thử lại sau" },
+                FormRunner.Run(() => Application.Run(new Form1(dsa, new[] { Argument("toKhai100,TK0001") }))));
+        }
     }
 }
