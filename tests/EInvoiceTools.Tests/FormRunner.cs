@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -76,9 +77,10 @@ namespace EInvoiceTools.Tests
             return dialogs;
         }
 
-        public static List<String> RunForm1(String argument)
+        /// <summary>Form1 with the store's certificate, or with x509 where it is given.</summary>
+        public static List<String> RunForm1(String argument, X509Certificate2 x509 = null)
         {
-            return Run(() => Application.Run(new Form1(Program.FindSigningCertificate(), new[] { argument })));
+            return Run(() => Application.Run(new Form1(x509 ?? Program.FindSigningCertificate(), new[] { argument })));
         }
     }
 }

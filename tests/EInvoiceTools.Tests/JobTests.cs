@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography.Xml;
-using System.Windows.Forms;
 using System.Xml;
 using EInvoiceTools.Stubs;
 using Xunit;
@@ -138,7 +137,7 @@ namespace EInvoiceTools.Tests
         {
             X509Certificate2 withoutKey = new X509Certificate2(_x509.RawData);
             Assert.Equal(new[] { "Xảy ra lỗi: Signing key is not loaded. khi thực hiện " + step + ". Hãy thử lại sau" },
-                FormRunner.Run(() => Application.Run(new Form1(withoutKey, new[] { Argument(fields) }))));
+                FormRunner.RunForm1(Argument(fields), withoutKey));
         }
 
         [Fact]
@@ -147,7 +146,7 @@ namespace EInvoiceTools.Tests
             // make-token-cert.sh's DSA token: reading its PrivateKey throws, as for a key that a CNG provider holds.
             X509Certificate2 dsa = new X509Certificate2(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs/token/dsa.pfx"), "test");
             Assert.Equal(new[] { "Xảy ra lỗi: Operation is not supported on this platform. khi thực hiện xác thực tờ khai. Hãy thử lại sau" },
-                FormRunner.Run(() => Application.Run(new Form1(dsa, new[] { Argument("toKhai100,TK0001") }))));
+                FormRunner.RunForm1(Argument("toKhai100,TK0001"), dsa));
         }
     }
 }
