@@ -38,11 +38,11 @@ namespace EInvoiceTools
         /// Parses the launch arguments, then starts the chosen flow. Each flow is async void, so
         /// work after its first await continues after the constructor returns.
         /// </summary>
-        public Form1(X509Certificate2 rsa, String[] args)
+        public Form1(X509Certificate2 x509, String[] args)
         {
             InitializeComponent();
             GetParameter(args);
-            InitProcess(rsa);
+            InitProcess(x509);
         }
 
         private void GetParameter(String[] args)
@@ -116,7 +116,7 @@ namespace EInvoiceTools
                         _parameterData.Action = "invoiceSignedByBuyer";
                         if (paramArr.Length > 3)
                         {
-                            _parameterData.InvoiceRefernceNumber = paramArr[3];
+                            _parameterData.InvoiceReferenceNumber = paramArr[3];
                         }
                         else
                         {
@@ -687,8 +687,8 @@ namespace EInvoiceTools
             {
                 await Task.Delay(5);
                 rsa = (RSACryptoServiceProvider)_x509.PrivateKey;
-                invoiceData = await _webservices.DownloadInvoiceXmlByReference(_parameterData.InvoiceRefernceNumber);
-                invoiceHeaderData = await _webservices.GetInvoiceHeaderByReference(_parameterData.InvoiceRefernceNumber);
+                invoiceData = await _webservices.DownloadInvoiceXmlByReference(_parameterData.InvoiceReferenceNumber);
+                invoiceHeaderData = await _webservices.GetInvoiceHeaderByReference(_parameterData.InvoiceReferenceNumber);
                 progress.Report(55);
 
             }
@@ -750,7 +750,7 @@ namespace EInvoiceTools
                 String signedBy = this.GetTokenPartyName(_x509);
                 // The buyer upload is keyed by reference number and client id, not the signer name
                 // read above.
-                await _webservices.SendSignedInvoiceBuyerXml(signedXml, _parameterData.InvoiceRefernceNumber, _parameterData.ClientId);
+                await _webservices.SendSignedInvoiceBuyerXml(signedXml, _parameterData.InvoiceReferenceNumber, _parameterData.ClientId);
                 progress.Report(100);
                 DialogResult dialog = MessageBox.Show(isSuccess ? @"Xác thực hóa đơn thành công" : "Xác thực lỗi", @"Thông báo", MessageBoxButtons.OK, isSuccess ? MessageBoxIcon.Information : MessageBoxIcon.Error);
                 if (dialog == DialogResult.OK)
@@ -906,8 +906,8 @@ namespace EInvoiceTools
             progressBar1.Step = 0;
             // The signing time comes from the web service, not the local clock. It must parse
             // exactly as "yyyy-MM-dd HH:mm:ss", or ParseExact throws FormatException.
-            String millis = (await _webservices.GetTimestamp());
-            DateTime signedDate = DateTime.ParseExact(millis, "yyyy-MM-dd HH:mm:ss", null);
+            String timestamp = await _webservices.GetTimestamp();
+            DateTime signedDate = DateTime.ParseExact(timestamp, "yyyy-MM-dd HH:mm:ss", null);
             byte[] signedXml = EInvoiceTools.Business.SignInvoiceXml.ExecSignData(data, signDataId, nodePath, rsa, _x509, signedDate);
             
             progressBar1.Step = progressStepAfterSign;
@@ -915,12 +915,11 @@ namespace EInvoiceTools
             return signedXml;
         }
 
-        private String GetTokenPartyName(X509Certificate2 subJect, bool forIssuer = false)
+        private String GetTokenPartyName(X509Certificate2 x509, bool forIssuer = false)
         {
             // SimpleName is usually the certificate's common name. With forIssuer set it is the
             // issuer's name instead.
-            String CN = subJect.GetNameInfo(X509NameType.SimpleName, forIssuer);
-            return CN;
+            return x509.GetNameInfo(X509NameType.SimpleName, forIssuer);
         }
 
         /// <summary>
@@ -941,7 +940,7 @@ namespace EInvoiceTools
         /// Two modes: pass an increment to add to the current value, or a minimum to raise the bar
         /// to it. Passing both nulls, or calling at Maximum, does nothing.
         /// </summary>
-        private void changeProgressbarValue(int? increamentValue, int? minValue)
+        private void changeProgressbarValue(int? incrementValue, int? minValue)
         {
             // Serialises the read of Value and the report that depends on it.
             lock (progressValueLock)
@@ -950,14 +949,14 @@ namespace EInvoiceTools
                 if (progressBar1.Value >= progressBar1.Maximum)
                     return;
 
-                if (!increamentValue.HasValue && !minValue.HasValue)
+                if (!incrementValue.HasValue && !minValue.HasValue)
                     return;
 
                 if (!minValue.HasValue)
                 {
                     // Reports the current value plus the increment. A missing increment adds 0.
-                    progress.Report(curValue + (increamentValue ?? 0));
-                } else if(!increamentValue.HasValue && (curValue < minValue) && minValue.HasValue)
+                    progress.Report(curValue + (incrementValue ?? 0));
+                } else if(!incrementValue.HasValue && (curValue < minValue) && minValue.HasValue)
                 {
                     // Only raises the bar, never lowers it. minValue is always set here, so the
                     // fallback 1 is never used.

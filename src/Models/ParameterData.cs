@@ -12,7 +12,7 @@ namespace EInvoiceTools.Models
         public String ClientId { get; set; }
         public String Action { get; set; }
         public String InvoiceId { get; set; }
-        public String InvoiceRefernceNumber { get; set; }
+        public String InvoiceReferenceNumber { get; set; }
         public String AgreementId { get; set; }
         public String IdValue { get; set; }
     }
