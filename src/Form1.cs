@@ -248,7 +248,7 @@ namespace EInvoiceTools
                 // the error dialog shows.
                 this.changeProgressbarValue(null, 100);
                 DialogResult dialog = MessageBox.Show(
-                    String.Format(@"{0}", ex.Message),
+                    ex.Message,
                     @"Thông báo",
                     MessageBoxButtons.OK,
                     MessageBoxIcon.Error);
@@ -292,7 +292,7 @@ namespace EInvoiceTools
             {
                 this.changeProgressbarValue(null, 100);
                 DialogResult dialog = MessageBox.Show(
-                    String.Format(@"{0}", ex.Message),
+                    ex.Message,
                     @"Thông báo",
                     MessageBoxButtons.OK,
                     MessageBoxIcon.Error);
@@ -338,7 +338,7 @@ namespace EInvoiceTools
 
             try
             {
-                bool isSuccess = signedXml != null ? true : false;
+                bool isSuccess = signedXml != null;
                 String signedBy = this.GetTokenPartyName(_x509);
                 await _webservices.SendSignedAgreementXml(signedXml, _parameterData.AgreementId, signedBy);
                 progress.Report(100);
@@ -352,7 +352,7 @@ namespace EInvoiceTools
             {
                 this.changeProgressbarValue(null, 100);
                 DialogResult dialog = MessageBox.Show(
-                    String.Format(@"{0}", ex.Message),
+                    ex.Message,
                     @"Thông báo",
                     MessageBoxButtons.OK,
                     MessageBoxIcon.Error);
@@ -420,7 +420,7 @@ namespace EInvoiceTools
             catch (RestException ex)
             {
                 DialogResult dialog = MessageBox.Show(
-                    String.Format(@"{0}", ex.Message),
+                    ex.Message,
                     @"Thông báo",
                     MessageBoxButtons.OK,
                     MessageBoxIcon.Error);
@@ -502,9 +502,9 @@ namespace EInvoiceTools
             {
                 bool isSuccess = false;
                 if (String.Equals(batchSigning, "Y"))
-                    isSuccess = signedDataList.Count() > 0 ? true : false;
+                    isSuccess = signedDataList.Count() > 0;
                 else 
-                    isSuccess = signedXml != null ? true : false;
+                    isSuccess = signedXml != null;
 
                 String signedBy = this.GetTokenPartyName(_x509);
                 String responseMsg = String.Empty;
@@ -546,7 +546,7 @@ namespace EInvoiceTools
             {
                 this.changeProgressbarValue(null, 100);
                 DialogResult dialog = MessageBox.Show(
-                    String.Format(@"{0}", ex.Message),
+                    ex.Message,
                     @"Thông báo",
                     MessageBoxButtons.OK,
                     MessageBoxIcon.Error);
@@ -588,7 +588,7 @@ namespace EInvoiceTools
             {
                 this.changeProgressbarValue(null, 100);
                 DialogResult dialog = MessageBox.Show(
-                    String.Format(@"{0}", ex.Message),
+                    ex.Message,
                     @"Thông báo",
                     MessageBoxButtons.OK,
                     MessageBoxIcon.Error);
@@ -635,7 +635,7 @@ namespace EInvoiceTools
 
             try
             {
-                bool isSuccess = signedXml != null ? true : false;
+                bool isSuccess = signedXml != null;
                 String signedBy = this.GetTokenPartyName(_x509);
                 await _webservices.SendSignedAgreementMessage300Xml(signedXml, _parameterData.AgreementId, signedBy);
                 progress.Report(100);
@@ -651,7 +651,7 @@ namespace EInvoiceTools
             {
                 this.changeProgressbarValue(null, 100);
                 DialogResult dialog = MessageBox.Show(
-                    String.Format(@"{0}", ex.Message),
+                    ex.Message,
                     @"Thông báo",
                     MessageBoxButtons.OK,
                     MessageBoxIcon.Error);
@@ -696,7 +696,7 @@ namespace EInvoiceTools
             {
                 this.changeProgressbarValue(null, 100);
                 DialogResult dialog = MessageBox.Show(
-                    String.Format(@"{0}", ex.Message),
+                    ex.Message,
                     @"Thông báo",
                     MessageBoxButtons.OK,
                     MessageBoxIcon.Error);
@@ -746,10 +746,8 @@ namespace EInvoiceTools
 
             try
             {
-                bool isSuccess = signedXml != null ? true : false;
-                String signedBy = this.GetTokenPartyName(_x509);
-                // The buyer upload is keyed by reference number and client id, not the signer name
-                // read above.
+                bool isSuccess = signedXml != null;
+                // The buyer upload is keyed by reference number and client id, not the signer name.
                 await _webservices.SendSignedInvoiceBuyerXml(signedXml, _parameterData.InvoiceReferenceNumber, _parameterData.ClientId);
                 progress.Report(100);
                 DialogResult dialog = MessageBox.Show(isSuccess ? @"Xác thực hóa đơn thành công" : "Xác thực lỗi", @"Thông báo", MessageBoxButtons.OK, isSuccess ? MessageBoxIcon.Information : MessageBoxIcon.Error);
@@ -762,7 +760,7 @@ namespace EInvoiceTools
             {
                 this.changeProgressbarValue(null, 100);
                 DialogResult dialog = MessageBox.Show(
-                    String.Format(@"{0}", ex.Message),
+                    ex.Message,
                     @"Thông báo",
                     MessageBoxButtons.OK,
                     MessageBoxIcon.Error);
@@ -808,7 +806,7 @@ namespace EInvoiceTools
             {
                 this.changeProgressbarValue(null, 100);
                 DialogResult dialog = MessageBox.Show(
-                    String.Format(@"{0}", ex.Message),
+                    ex.Message,
                     @"Thông báo",
                     MessageBoxButtons.OK,
                     MessageBoxIcon.Error);
@@ -857,7 +855,7 @@ namespace EInvoiceTools
 
             try
             {
-                bool isSuccess = signedXml != null ? true : false;
+                bool isSuccess = signedXml != null;
                 String signedBy = this.GetTokenPartyName(_x509);
                 await _webservices.SendSignedInvoiceXml(signedXml, _parameterData.InvoiceId, signedBy);
                 progress.Report(100);
@@ -871,7 +869,7 @@ namespace EInvoiceTools
             {
                 this.changeProgressbarValue(null, 100);
                 DialogResult dialog = MessageBox.Show(
-                    String.Format(@"{0}", ex.Message),
+                    ex.Message,
                     @"Thông báo",
                     MessageBoxButtons.OK,
                     MessageBoxIcon.Error);
