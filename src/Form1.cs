@@ -447,7 +447,7 @@ namespace EInvoiceTools
             try
             {
                 int completePercentAfterSign = 88;
-                // A failed download leaves signedNode null and skips signing entirely.
+                // A failed download or node lookup has ended the flow above, so signedNode is set.
                 if (signedNode != null)
                 {
                     if (String.Equals(batchSigning, "N"))
